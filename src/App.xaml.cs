@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace StarCitizenOverlay
+{
+    public partial class App : Application
+    {
+    }
+}
