@@ -32,6 +32,7 @@ public sealed class MiningScanResult
 public sealed class MiningOcrService : IDisposable
 {
     private Rectangle _area;
+    private readonly object _areaLock = new();
     private readonly MiningRegionSettings _settings;
     private readonly CancellationTokenSource _cts = new();
 
@@ -141,7 +142,7 @@ public sealed class MiningOcrService : IDisposable
 
     private void ImpostaArea(Rectangle area)
     {
-        _area = area;
+        lock (_areaLock) _area = area;
         AreaConfigurata = true;
         UltimoRisultato = null;
         UltimoErrore = null;
@@ -201,10 +202,12 @@ public sealed class MiningOcrService : IDisposable
 
     private async Task EseguiLetturaAsync()
     {
-        using var cattura = new Bitmap(_area.Width, _area.Height, PixelFormat.Format32bppArgb);
+        Rectangle area;
+        lock (_areaLock) area = _area;
+        using var cattura = new Bitmap(area.Width, area.Height, PixelFormat.Format32bppArgb);
         using (var g = Graphics.FromImage(cattura))
         {
-            g.CopyFromScreen(_area.Location, System.Drawing.Point.Empty, _area.Size);
+            g.CopyFromScreen(area.Location, System.Drawing.Point.Empty, area.Size);
         }
 
         var testoOcr = await OcrReader.LeggiTesto(cattura);
@@ -271,9 +274,10 @@ public sealed class MiningOcrService : IDisposable
         }
         _mancatiConsecutivi = 0;
 
-        // Material and tier are not compared; a change is signalled only if the text, the
-        // signature or Trovato differ.
+        // Tier follows the material and is not compared; a change is signalled if the text, the
+        // material, the signature or Trovato differ.
         bool changed = testoCambiato || UltimoRisultato is null
+            || UltimoRisultato.Materiale != risultato.Materiale
             || UltimoRisultato.FirmaLetta != risultato.FirmaLetta
             || UltimoRisultato.Trovato != risultato.Trovato;
         UltimoRisultato = risultato;

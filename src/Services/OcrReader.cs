@@ -95,13 +95,15 @@ internal static class OcrReader
         if (software.BitmapPixelFormat != BitmapPixelFormat.Bgra8 ||
             software.BitmapAlphaMode != BitmapAlphaMode.Premultiplied)
         {
+            using var decodificata = software;
             software = SoftwareBitmap.Convert(
-                software,
+                decodificata,
                 BitmapPixelFormat.Bgra8,
                 BitmapAlphaMode.Premultiplied);
         }
 
-        var result = await OttieniEngine().RecognizeAsync(software);
+        using var daRiconoscere = software;
+        var result = await OttieniEngine().RecognizeAsync(daRiconoscere);
         return result?.Text ?? "";
     }
 }
