@@ -59,7 +59,7 @@ public sealed class MiningOcrService : IDisposable
 
     /// <summary>Firme imparate nel tempo (usate da queste installazioni del programma).</summary>
     private readonly LearnedSignatures _appresi;
-    private const int ToleranzaAppresi = 80;
+    private const int TolleranzaAppresi = 80;
 
     /// <summary>
     /// Numero letto c'è ma non è in tabella: potrebbe essere un'altra signature
@@ -417,7 +417,7 @@ public sealed class MiningOcrService : IDisposable
         }
 
         // Firma riconosciuta tra quelle imparate in passato.
-        var appreso = _appresi.Cerca(firmaLetta, ToleranzaAppresi);
+        var appreso = _appresi.Cerca(firmaLetta, TolleranzaAppresi);
         if (appreso is not null)
         {
             var entry = MiningSignatures.All.FirstOrDefault(e => e.Name.Equals(appreso, StringComparison.OrdinalIgnoreCase));
