@@ -215,14 +215,14 @@ public sealed class MiningOcrService : IDisposable
         UltimoTestoOcr = testoOcr;
 
         // Prima il NOME del materiale.
-        var perNome = RiconosciPerNome(testoOcr);
+        var risultato = RiconosciPerNome(testoOcr);
         // A name found in the text wins: any number in the same text is not parsed.
-        if (perNome is not null)
+        if (risultato is not null)
         {
             // Un numero visto poco prima + il nome = firma nuova: impara l'associazione.
             if (_numeroInSospeso is { } firma)
             {
-                _appresi.Impara(firma, perNome.Materiale);
+                _appresi.Impara(firma, risultato.Materiale);
                 _numeroInSospeso = null;
             }
         }
@@ -248,10 +248,8 @@ public sealed class MiningOcrService : IDisposable
             // Every number read becomes pending, whether or not the table matches it below.
             _numeroInSospeso = numero;
             _cicliSenzaNumeroInSospeso = 0;
-            perNome = Confronta(numero.Value);
+            risultato = Confronta(numero.Value);
         }
-
-        var risultato = perNome;
 
         // Antirimbalzo (vedi sopra): un risultato diverso dall'ultimo materiale
         // pubblicato richiede due letture diverse di fila prima di diventare il dato corrente.
